@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using Cloudstoy;
-using UnityStandardAssets.ImageEffects;
 using System;
 
 public class GameManager : MonoBehaviour
@@ -378,6 +377,7 @@ public class GameManager : MonoBehaviour
                 break;
             case GameState.Dead:
                 SingletonManager.AdsController.ShowInterstitial();
+                m_bShowingResultAds = m_bLotResultAds;
                 viewInfo.player.GetComponent<Rigidbody>().isKinematic = true;
                 scriptInfo.inputManager.Pause();
                 SingletonManager.SoundManagerInstance.StopBgmWithFadeout();
@@ -721,6 +721,7 @@ public class GameManager : MonoBehaviour
 
     void SetPhysicsEnabled(bool flg)
     {
+        Physics.autoSimulation = flg;
     }
 
     bool LotShouldShowAds(int skippedAdsNum)
