@@ -102,6 +102,7 @@ public class LevelTests
         Assert.Equal("PhysicMaterialExpert", game.viewInfo.player.GetComponent<Collider>().material.name);
         Assert.Equal("Player2", game.viewInfo.player.GetComponent<MeshRenderer>().material.name);
         Assert.True(SingletonManager.SoundManagerInstance.IsPlayingSameAudioClip(game.m_ExpertBgm));
+        Assert.Equal("PhysicMaterialExpert", Start(1, Difficulty.Hard).viewInfo.player.GetComponent<Collider>().material.name);
     }
 
     [Fact]
