@@ -32,7 +32,8 @@ public class ResultControl : MonoBehaviour
 
     void Update()
     {
-        viewInfo.recoveryTime.text = string.Format("{0:D2}:{1:D2}", LeftTime() / 60, LeftTime() % 60);
+        int leftTime = LeftTime();
+        viewInfo.recoveryTime.text = string.Format("{0:D2}:{1:D2}", leftTime / 60, leftTime % 60);
     }
 
     public void Show(GameManager.ResultData resultData, int remainNum, int recoveryTime, bool canRecoverByAd, bool canUnlockByAd, bool lotAds)
