@@ -38,7 +38,7 @@ public class GameManager : MonoBehaviour
     private int stageId = 0;
     private Difficulty m_Difficulty = Difficulty.Normal;
 
-    private AdsController.Placement m_RequiredRewardPracement = AdsController.Placement.None;
+    private AdsController.Placement m_RequiredRewardPlacement = AdsController.Placement.None;
     private ResultData resultData;
 
     private bool m_bShowingResultAds = false;
@@ -217,8 +217,8 @@ public class GameManager : MonoBehaviour
             }
             RenderSettings.skybox = skyboxMaterial;
 
-            int balLId = UserDataUtil.GetBallId();
-            Material playerMaterial = Resources.Load(string.Format("Player/Player{0}", balLId)) as Material;
+            int ballId = UserDataUtil.GetBallId();
+            Material playerMaterial = Resources.Load(string.Format("Player/Player{0}", ballId)) as Material;
             MeshRenderer[] playerRenderers = viewInfo.player.GetComponentsInChildren<MeshRenderer>(); ;
             for (int i = 0; i < playerRenderers.Length; i++)
             {
@@ -232,15 +232,15 @@ public class GameManager : MonoBehaviour
         viewInfo.deadBox = GameObject.FindWithTag("DeadBox").GetComponent<Collider>();
 
         scriptInfo.goal = GameObject.FindWithTag("Goal").GetComponent<Goal>();
-        scriptInfo.camaraControll = viewInfo.mainCamera.GetComponent<CameraControl>();
+        scriptInfo.cameraControl = viewInfo.mainCamera.GetComponent<CameraControl>();
         scriptInfo.inputManager = GetComponent<InputManager>();
-        scriptInfo.resultControll = viewInfo.result.GetComponent<ResultControl>();
-        scriptInfo.playerControll = viewInfo.player.GetComponent<PlayerControl>();
+        scriptInfo.resultControl = viewInfo.result.GetComponent<ResultControl>();
+        scriptInfo.playerControl = viewInfo.player.GetComponent<PlayerControl>();
         scriptInfo.trophyControl = viewInfo.trophyProgress.GetComponent<TrophyControl>();
         scriptInfo.recordingManager = GetComponent<RecordingManager>();
         scriptInfo.inputManager.Pause();
 
-        scriptInfo.resultControll.OnNewBallClose += OnNewBallClose;
+        scriptInfo.resultControl.OnNewBallClose += OnNewBallClose;
 
         trophyTime = Constant.GetTrophyRecord(stageId, m_Difficulty);
 
@@ -252,8 +252,8 @@ public class GameManager : MonoBehaviour
 
         scriptInfo.stageConfig = GameObject.FindWithTag("StageConfig").GetComponent<StageConfig>();
 
-        scriptInfo.camaraControll.lookPath = scriptInfo.stageConfig.GetLookPath();
-        scriptInfo.camaraControll.lookTarget = scriptInfo.stageConfig.GetLookTarget();
+        scriptInfo.cameraControl.lookPath = scriptInfo.stageConfig.GetLookPath();
+        scriptInfo.cameraControl.lookTarget = scriptInfo.stageConfig.GetLookTarget();
 
         if(!SingletonManager.SoundManagerInstance.IsPlayingSameAudioClip(bgmAudioClip))
         {
@@ -302,18 +302,18 @@ public class GameManager : MonoBehaviour
                 viewInfo.trophyProgress.SetActive(false);
 
                 m_bLotResultAds = false;
-                m_RequiredRewardPracement = AdsController.Placement.None;
+                m_RequiredRewardPlacement = AdsController.Placement.None;
                 if (UserDataUtil.GetRemainNum() <= 1)
                 {
-                    m_RequiredRewardPracement = AdsController.Placement.RecoverBall;
-                    SingletonManager.AdsController.Load(m_RequiredRewardPracement);
+                    m_RequiredRewardPlacement = AdsController.Placement.RecoverBall;
+                    SingletonManager.AdsController.Load(m_RequiredRewardPlacement);
                 }
                 else
                 {
                     if (UserDataUtil.CanUnlockNext(stageId, m_Difficulty))
                     {
-                        m_RequiredRewardPracement = AdsController.Placement.UnlockLevel;
-                        SingletonManager.AdsController.Load(m_RequiredRewardPracement);
+                        m_RequiredRewardPlacement = AdsController.Placement.UnlockLevel;
+                        SingletonManager.AdsController.Load(m_RequiredRewardPlacement);
                     }
 
                     int skipedResultAdsNum = UserDataUtil.GetSkipedResultAdsNum();
@@ -332,7 +332,7 @@ public class GameManager : MonoBehaviour
                 break;
             case GameState.Opening:
                 isDisplayClicked = false;
-                scriptInfo.camaraControll.PlayOpening(scriptInfo.stageConfig.OpeneingTime);
+                scriptInfo.cameraControl.PlayOpening(scriptInfo.stageConfig.OpeneingTime);
                 break;
             case GameState.WaitingToStart:
                 if (scriptInfo.inputManager.IsFlat())
@@ -358,7 +358,7 @@ public class GameManager : MonoBehaviour
                 resultData = new ResultData(stageId, m_Difficulty);
                 scriptInfo.goal.Reset();
                 viewInfo.player.GetComponent<Rigidbody>().isKinematic = false;
-                scriptInfo.playerControll.Play();
+                scriptInfo.playerControl.Play();
                 scriptInfo.recordingManager.StartRecording();
                 break;
             case GameState.Clear:
@@ -392,15 +392,15 @@ public class GameManager : MonoBehaviour
                 UserDataUtil.Save();
                 break;
             case GameState.Result:
-                scriptInfo.playerControll.Stop();
+                scriptInfo.playerControl.Stop();
                 viewInfo.hud.SetActive(false);
                 viewInfo.result.SetActive(true);
-                scriptInfo.resultControll.Show(
+                scriptInfo.resultControl.Show(
                   resultData,
                   UserDataUtil.GetRemainNum(),
                   UserDataUtil.GetRecoveryTime(),
-                  m_RequiredRewardPracement == AdsController.Placement.RecoverBall && SingletonManager.AdsController.IsReadyToShowReward(),
-                  m_RequiredRewardPracement == AdsController.Placement.UnlockLevel && SingletonManager.AdsController.IsReadyToShowReward(),
+                  m_RequiredRewardPlacement == AdsController.Placement.RecoverBall && SingletonManager.AdsController.IsReadyToShowReward(),
+                  m_RequiredRewardPlacement == AdsController.Placement.UnlockLevel && SingletonManager.AdsController.IsReadyToShowReward(),
                   m_bLotResultAds
                 );
                 SingletonManager.AdsController.Load(AdsController.Placement.ResultBanner);
@@ -425,15 +425,15 @@ public class GameManager : MonoBehaviour
 
                 if (canTryToday)
                 {
-                    m_RequiredRewardPracement = AdsController.Placement.RecoverBall;
-                    SingletonManager.AdsController.Load(m_RequiredRewardPracement);
+                    m_RequiredRewardPlacement = AdsController.Placement.RecoverBall;
+                    SingletonManager.AdsController.Load(m_RequiredRewardPlacement);
                 }
 
                 viewInfo.tapToStart.SetActive(false);
                 viewInfo.flatNotify.SetActive(false);
                 viewInfo.hud.SetActive(false);
                 viewInfo.result.SetActive(true);
-                scriptInfo.resultControll.ShowRecovery(
+                scriptInfo.resultControl.ShowRecovery(
                   UserDataUtil.GetRecoveryTime(),
                   stageId,
                   m_Difficulty,
@@ -537,7 +537,7 @@ public class GameManager : MonoBehaviour
                     ChangeState(GameState.None);
                     break;
                 }
-                if (state == GameState.Recovery && scriptInfo.resultControll.IsRecoveryDone())
+                if (state == GameState.Recovery && scriptInfo.resultControl.IsRecoveryDone())
                 {
                     UserDataUtil.RecoveryBall();
                     UserDataUtil.Save();
@@ -580,7 +580,7 @@ public class GameManager : MonoBehaviour
             return;
         }
 
-        if (scriptInfo.camaraControll.IsOpeningCompleted())
+        if (scriptInfo.cameraControl.IsOpeningCompleted())
         {
             ChangeState(GameState.WaitingToStart);
             return;
@@ -588,7 +588,7 @@ public class GameManager : MonoBehaviour
 
         if (isDisplayClicked)
         {
-            scriptInfo.camaraControll.ForceCompleteOpening();
+            scriptInfo.cameraControl.ForceCompleteOpening();
             ChangeState(GameState.WaitingToStart);
         }
     }
@@ -820,11 +820,11 @@ public class GameManager : MonoBehaviour
     [System.Serializable]
     struct ScriptInfo
     {
-        public CameraControl camaraControll;
+        public CameraControl cameraControl;
         public InputManager inputManager;
         public Goal goal;
-        public ResultControl resultControll;
-        public PlayerControl playerControll;
+        public ResultControl resultControl;
+        public PlayerControl playerControl;
         public TrophyControl trophyControl;
         public RecordingManager recordingManager;
         public StageConfig stageConfig;
