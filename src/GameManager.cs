@@ -219,7 +219,7 @@ public class GameManager : MonoBehaviour
 
             int ballId = UserDataUtil.GetBallId();
             Material playerMaterial = Resources.Load(string.Format("Player/Player{0}", ballId)) as Material;
-            MeshRenderer[] playerRenderers = viewInfo.player.GetComponentsInChildren<MeshRenderer>(); ;
+            MeshRenderer[] playerRenderers = viewInfo.player.GetComponentsInChildren<MeshRenderer>();
             for (int i = 0; i < playerRenderers.Length; i++)
             {
                 playerRenderers[i].material = playerMaterial;
@@ -646,7 +646,7 @@ public class GameManager : MonoBehaviour
             ChangeState(GameState.Dead);
         }
 
-        int sec = Mathf.FloorToInt(elapsedTimeCounter / 1000);
+        int sec = elapsedTimeCounter / 1000;
 
         if (lastTimeSec != sec)
         {
@@ -757,12 +757,12 @@ public class GameManager : MonoBehaviour
     public void OnNextClick()
     {
         int nextStageId = stageId;
-        Difficulty nextDifficulty = this.m_Difficulty;
+        Difficulty nextDifficulty = m_Difficulty;
 
         if (nextStageId >= 30)
         {
             nextStageId = 1;
-            nextDifficulty = (Difficulty)((int)nextDifficulty + 1);
+            nextDifficulty = nextDifficulty + 1;
         }
         else
         {
@@ -803,8 +803,7 @@ public class GameManager : MonoBehaviour
         string headingAndTail = string.Empty;
         for (int i = 0; i < 3; i++)
         {
-            int p = UnityEngine.Random.Range(0, symbols.Length);
-            headingAndTail += symbols[p];
+            headingAndTail += symbols[UnityEngine.Random.Range(0, symbols.Length)];
         }
 
         string body = headingAndTail + randomized[UnityEngine.Random.Range(0, randomized.Length)] + headingAndTail;
