@@ -759,7 +759,7 @@ public class GameManager : MonoBehaviour
         int nextStageId = stageId;
         Difficulty nextDifficulty = m_Difficulty;
 
-        if (nextStageId >= 30)
+        if (nextStageId >= Constant.STAGE_NUM)
         {
             nextStageId = 1;
             nextDifficulty = nextDifficulty + 1;
